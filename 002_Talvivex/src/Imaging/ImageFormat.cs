@@ -1,0 +1,10 @@
+namespace Talvivex.Imaging;
+
+/// <summary>
+/// Output encodings for saved captures.
+/// </summary>
+public enum ImageFormat
+{
+    Png,
+    Jpeg,
+}
