@@ -29,7 +29,7 @@ public static class AnnotationKinds
 {
     public static AnnotationKind Of(AnnotationTool tool) => tool switch
     {
-        AnnotationTool.Pen => AnnotationKind.Pen,
+        AnnotationTool.Pen => AnnotationKind.Freehand,
         AnnotationTool.Arrow => AnnotationKind.Arrow,
         AnnotationTool.Rectangle => AnnotationKind.Rectangle,
         AnnotationTool.Ellipse => AnnotationKind.Ellipse,
@@ -239,7 +239,7 @@ public sealed class Annotation : IEquatable<Annotation>
         AnnotationKind.Blur or AnnotationKind.Pixelate => ContainsBox(point),
         AnnotationKind.Rectangle => ContainsRectangleBorder(point),
         AnnotationKind.Ellipse => ContainsEllipse(point),
-        AnnotationKind.Pen => ContainsPenStroke(point),
+        AnnotationKind.Freehand => ContainsPenStroke(point),
         AnnotationKind.Arrow or AnnotationKind.Line or AnnotationKind.Highlight => ContainsLineSegment(point),
         _ => false,
     };

@@ -34,7 +34,7 @@ public readonly record struct AnnotationColorValue(byte R, byte G, byte B, byte 
 
 public enum AnnotationKind
 {
-    Pen,
+    Freehand,
     Arrow,
     Rectangle,
     Ellipse,
@@ -82,7 +82,7 @@ public interface IAnnotationDrawingContext
 
 public enum InPlaceBarMode
 {
-    Hidden,
+    None,
     Reduced,
     Full,
 }
@@ -124,12 +124,12 @@ public static class InPlaceSpec
 
     /// <summary>
     /// A bar is shown at the largest size that fits: Full at 300 or more, Reduced from 140,
-    /// otherwise Hidden.
+    /// otherwise None.
     /// </summary>
     public static InPlaceBarMode VerticalMode(double height)
         => height >= FullVerticalHeight ? InPlaceBarMode.Full
            : height >= ReducedVerticalHeight ? InPlaceBarMode.Reduced
-           : InPlaceBarMode.Hidden;
+           : InPlaceBarMode.None;
 
     /// <summary>
     /// Same thresholds as the vertical bar, using the fixed widths 273 and 140.
@@ -137,7 +137,7 @@ public static class InPlaceSpec
     public static InPlaceBarMode HorizontalMode(double width)
         => width >= FullHorizontalWidth ? InPlaceBarMode.Full
            : width >= ReducedHorizontalWidth ? InPlaceBarMode.Reduced
-           : InPlaceBarMode.Hidden;
+           : InPlaceBarMode.None;
 
     public static IReadOnlyList<AnnotationTool> VerticalToolsFor(InPlaceBarMode mode)
         => mode switch

@@ -14,8 +14,8 @@ public enum EditorShortcutKind
     Copy,
     Save,
     Share,
-    Delete,
-    Close,
+    DeleteSelection,
+    CloseOverlay,
 }
 
 /// <summary>

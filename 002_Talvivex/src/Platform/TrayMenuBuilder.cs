@@ -126,7 +126,7 @@ public static class TrayMenuBuilder
             var display = displays[index];
             children.Add(new TrayMenuEntry(
                 TrayMenuItemKind.Command,
-                TrayMenuId.DisplaySelectBase + index,
+                TrayMenuId.DisplayBase + index,
                 display.Label));
         }
 

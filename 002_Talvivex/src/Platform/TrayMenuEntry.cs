@@ -27,5 +27,5 @@ public sealed record TrayMenuEntry(
     /// its own. The offset keeps each display on a stable id.
     /// </summary>
     public TrayMenuId CommandIdFor(int displayIndex) =>
-        TrayMenuId.DisplaySelectBase + displayIndex;
+        TrayMenuId.DisplayBase + displayIndex;
 }

@@ -9,6 +9,9 @@ public interface ISettingsStore
     /// Returns false when the key is absent, in which case value must not be used.
     /// </summary>
     bool TryGetString(string key, out string value);
-    void SetString(string key, string value);
+    /// <summary>
+    /// A null value removes the key.
+    /// </summary>
+    void SetString(string key, string? value);
     bool ContainsKey(string key);
 }

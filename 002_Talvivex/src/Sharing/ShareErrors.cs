@@ -42,6 +42,7 @@ public enum ShareStatus
     Deleting,
     Deleted,
     Failed,
+    Expired,
 }
 
 /// <summary>

@@ -24,7 +24,7 @@ public static class ShareThumbnail
         int h = Math.Max(1, (int)Math.Round(image.Height * scale, MidpointRounding.AwayFromZero));
         // Flatten transparency onto white for the preview.
         using var flat = image.FlattenedOverWhite();
-        using var resized = flat.Resized(w, h, smooth: true);
+        using var resized = flat.Resized(w, h, highQuality: true);
         return ImageEncoding.PngData(resized);
     }
 }
