@@ -80,19 +80,19 @@ public sealed class TrayController : IDisposable
         set => SetTooltip(value);
     }
 
-    public void ApplyVisibility(bool show)
+    public void ApplyVisibility(bool visible)
     {
         if (_window == IntPtr.Zero)
         {
             return;
         }
 
-        if (show == _visible)
+        if (visible == _visible)
         {
             return;
         }
 
-        if (show)
+        if (visible)
         {
             EnsureIcon();
             RebuildMenu();
@@ -226,37 +226,37 @@ public sealed class TrayController : IDisposable
             case TrayMenuId.CopyLastScreenshot:
                 ExceptionGuard.Run(_callbacks.CopyLastScreenshot);
                 break;
-            case TrayMenuId.Shares:
+            case TrayMenuId.OpenShares:
                 ExceptionGuard.Run(_callbacks.OpenShares);
                 break;
-            case TrayMenuId.Settings:
+            case TrayMenuId.OpenSettings:
                 ExceptionGuard.Run(_callbacks.OpenSettings);
                 break;
-            case TrayMenuId.Onboarding:
+            case TrayMenuId.Welcome:
                 ExceptionGuard.Run(_callbacks.OpenOnboarding);
                 break;
-            case TrayMenuId.Upgrade:
+            case TrayMenuId.UpgradeToPro:
                 ExceptionGuard.Run(_callbacks.UpgradeToPro);
                 break;
             case TrayMenuId.RestorePurchases:
                 ExceptionGuard.Run(_callbacks.RestorePurchases);
                 break;
-            case TrayMenuId.PrivacyPolicy:
+            case TrayMenuId.OpenPrivacyPolicy:
                 ExceptionGuard.Run(_callbacks.OpenPrivacyPolicy);
                 break;
-            case TrayMenuId.TermsOfService:
+            case TrayMenuId.OpenTermsOfService:
                 ExceptionGuard.Run(_callbacks.OpenTermsOfService);
                 break;
-            case TrayMenuId.EndUserLicenseAgreement:
+            case TrayMenuId.OpenEndUserLicenseAgreement:
                 ExceptionGuard.Run(_callbacks.OpenEndUserLicenseAgreement);
                 break;
-            case TrayMenuId.Support:
+            case TrayMenuId.OpenSupport:
                 ExceptionGuard.Run(_callbacks.OpenSupport);
                 break;
-            case TrayMenuId.Feedback:
+            case TrayMenuId.OpenFeedback:
                 ExceptionGuard.Run(_callbacks.OpenFeedback);
                 break;
-            case TrayMenuId.About:
+            case TrayMenuId.OpenAbout:
                 ExceptionGuard.Run(_callbacks.ShowAbout);
                 break;
             case TrayMenuId.Quit:

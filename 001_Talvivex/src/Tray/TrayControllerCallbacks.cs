@@ -66,5 +66,5 @@ public sealed record TrayControllerCallbacks
     public required Func<bool> IsPro { get; init; }
 
     /// <summary>Optional display accelerator string for each menu item.</summary>
-    public Func<TrayMenuId, string>? Accelerators { get; init; }
+    public Func<TrayMenuId, string?>? Accelerators { get; init; }
 }
