@@ -1,3 +1,4 @@
+using System.Globalization;
 using Talvivex.Pro;
 using Talvivex.Sharing;
 
@@ -24,6 +25,16 @@ public sealed class ProAndSharingTests : IDisposable
 
         cache.Save(ProEntitlement.Free("cancelled"));
         Assert.Null(cache.Load());
+    }
+
+    [Fact]
+    public void ThePaywallPriceIsTheStoresElseTheConfiguredOneForTheLocale()
+    {
+        Assert.Equal("12,49 €", ProPricing.PriceLine("12,49 €", CultureInfo.GetCultureInfo("de-DE")));
+        Assert.Equal("$9.99", ProPricing.PriceLine("  ", CultureInfo.GetCultureInfo("en-US")));
+        var euro = ProPricing.PriceLine(null, CultureInfo.GetCultureInfo("de-DE"));
+        Assert.Contains("9,99", euro);
+        Assert.Contains("€", euro);
     }
 
     [Fact]

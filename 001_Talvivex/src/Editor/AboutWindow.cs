@@ -12,6 +12,8 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using Windows.Storage.Streams;
+using Bitmap = System.Drawing.Bitmap;
+using ImageFormat = Talvivex.Imaging.ImageFormat;
 
 namespace Talvivex.Editor;
 

@@ -50,7 +50,7 @@ internal static class ShareCoordinator {
         // Each row gets a fixed 30-day lifetime from its creation: a sample 10 days old expires 20
         // days from now, and one older than 30 days is already past its expiry.
         foreach (var (filename, url, daysAgo, thumb) in samples)
-            Service.History.Add(new ShareRecord(filename, url, now.AddDays(-daysAgo), now.AddDays(30 - daysAgo), ShareStatus.Active, thumb));
+            Service.History.Add(new ShareRecord(filename, url, now.AddDays(-daysAgo), now.AddDays(30 - daysAgo), ShareStatus.Uploaded, thumb));
     }
 
     /// <summary>Encodes the selection in the configured upload format, uploads it and copies the URL.</summary>

@@ -11,6 +11,8 @@ public sealed class FreeProEntitlementProvider : IProEntitlementProvider
 
     public bool IsPro => false;
 
+    public string? DisplayPrice => null;
+
     public ValueTask<ProProof?> ProofAsync(bool forceRefresh = false, CancellationToken cancellationToken = default) =>
         ValueTask.FromResult<ProProof?>(null);
 

@@ -5,6 +5,9 @@ public interface IProEntitlementProvider
 {
     bool IsPro { get; }
 
+    /// <summary>The store's own price line for Pro, or null when the store gave none.</summary>
+    string? DisplayPrice { get; }
+
     /// <summary>A proof of the purchase for the API, or null when Pro is not held or no proof can be had.</summary>
     ValueTask<ProProof?> ProofAsync(bool forceRefresh = false, CancellationToken cancellationToken = default);
 
