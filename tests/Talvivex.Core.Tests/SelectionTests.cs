@@ -1,5 +1,6 @@
 using System.Drawing;
 using Talvivex.Capture;
+using Talvivex.Core.Capture;
 
 namespace Talvivex.Core.Tests;
 
@@ -50,5 +51,15 @@ public sealed class SelectionTests
         Assert.Equal(new RectangleF(80, 40, 300, 200), SelectionHandleMath.LocalRectFromGlobal(new RectangleF(2000, 40, 300, 200), second));
         Assert.Equal(new RectangleF(0, 10, 100, 50), SelectionHandleMath.LocalRectFromGlobal(new RectangleF(1820, 10, 200, 50), second));
         Assert.True(SelectionHandleMath.LocalRectFromGlobal(new RectangleF(10, 10, 200, 50), second).IsEmpty);
+    }
+
+    [Fact]
+    public void TheCaptureAreaIsTheDisplayWithinTheVirtualScreen()
+    {
+        var virtualScreen = new RectangleF(-1280, 0, 3200, 1080);
+        Assert.Equal(new Rectangle(-1280, 0, 1280, 1024), DisplayGeometry.NativeArea(new RectangleF(-1280, 0, 1280, 1024), virtualScreen));
+        Assert.Equal(new Rectangle(0, 0, 1920, 1080), DisplayGeometry.NativeArea(new RectangleF(0, 0, 1920, 1200), virtualScreen));
+        // A display wholly outside gives one pixel inside rather than an empty capture.
+        Assert.Equal(new Rectangle(1919, 0, 1, 1), DisplayGeometry.NativeArea(new RectangleF(5000, 0, 800, 600), virtualScreen));
     }
 }

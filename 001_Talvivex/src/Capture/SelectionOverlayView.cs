@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Numerics;
 using Microsoft.Graphics.Canvas;
 using Microsoft.Graphics.Canvas.UI.Xaml;
+using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
@@ -323,7 +324,7 @@ public sealed class SelectionOverlayView : UserControl, IDisposable
 
     internal static string GlyphFor(AnnotationTool tool) => tool switch
     {
-        AnnotationTool.Pencil => "\uE70F",
+        AnnotationTool.Pen => "\uE70F",
         AnnotationTool.Arrow => "\uE72A",
         AnnotationTool.Rectangle => "\uE739",
         AnnotationTool.Ellipse => "\uEA3A",
@@ -858,7 +859,7 @@ public sealed class SelectionOverlayView : UserControl, IDisposable
             StrokeWidth = 4 * ratio
         });
 
-        SelectTool(AnnotationTool.Pencil);
+        SelectTool(AnnotationTool.Pen);
     }
 
     /// <summary>
@@ -1414,7 +1415,7 @@ public sealed class SelectionOverlayView : UserControl, IDisposable
         {
             // Top and bottom handles get a vertical cursor. Every other handle, corners included,
             // gets a horizontal one.
-            ApplyCursor(handle == SelectionHandle.Top || handle == SelectionHandle.Bottom
+            ApplyCursor(handle == SelectionHandle.TopMid || handle == SelectionHandle.BottomMid
                 ? OverlayCursor.SizeVertical
                 : OverlayCursor.SizeHorizontal);
             return;
