@@ -76,7 +76,7 @@ public sealed class AppHost : IDisposable
 
         // The crash reporter is installed first, so failures during the rest of construction are
         // captured. Pending reports upload off the UI thread, and the result is not awaited.
-        _crashReporter = new CrashReporter(_settings, new HttpClient(), installationIdProvider: () => InstallationIdProvider.Shared.Current);
+        _crashReporter = new CrashReporter(_settings, new HttpClient(), installationId: () => InstallationIdProvider.Shared.Current);
         _crashReporter.Install();
         CrashReporter.Shared = _crashReporter;
         _ = Task.Run(_crashReporter.UploadPendingReports);
@@ -87,7 +87,7 @@ public sealed class AppHost : IDisposable
             _settings,
             AppPaths.PendingEventsFile,
             new HttpClient(),
-            installationIdProvider: () => InstallationIdProvider.Shared.Current,
+            installationId: () => InstallationIdProvider.Shared.Current,
             crashReporter: _crashReporter);
         AnalyticsClient.Shared = _analytics;
         ShareAnalytics.ShareStarted = () => _analytics.TrackShareStarted();
@@ -398,9 +398,9 @@ public sealed class AppHost : IDisposable
 
     private Action DispatcherFor(CaptureShortcutKind kind) => kind switch
     {
-        CaptureShortcutKind.Screenshot => () => BeginRegionCapture(),
+        CaptureShortcutKind.Region => () => BeginRegionCapture(),
         CaptureShortcutKind.Window => () => _coordinator.StartCapture(CaptureMode.Window),
-        CaptureShortcutKind.FullScreen => () => _coordinator.StartCapture(CaptureMode.Screen),
+        CaptureShortcutKind.Screen => () => _coordinator.StartCapture(CaptureMode.Screen),
         _ => () => _coordinator.StartCapture(CaptureMode.Region),
     };
 

@@ -295,7 +295,7 @@ public sealed partial class TalvivexApplication : Application
     static void ShutdownDemo() => Shutdown(0);
 
     /// <summary>Quit.</summary>
-    public static void Shutdown(int exitCode)
+    public static void Shutdown(int exitCode = 0)
     {
         // Stored before Exit so Launch can return it once the loop ends.
         _exitCode = exitCode;

@@ -10,7 +10,7 @@ using Talvivex.HotKeys;
 using Talvivex.Platform;
 using Talvivex.Utilities;
 using Windows.System;
-using WFontWeight = Microsoft.UI.Text.FontWeight;
+using WFontWeight = Windows.UI.Text.FontWeight;
 using WFontWeights = Microsoft.UI.Text.FontWeights;
 
 namespace Talvivex.Onboarding;
