@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 using Talvivex.HotKeys;
 using Talvivex.Platform;
@@ -73,5 +74,55 @@ public sealed partial class StringTableTests : IDisposable
         Assert.Equal("90 days", L10n.T("settings.pro.days", ShareRetentionPolicy.ProMaximumDays));
         Assert.Equal("Step 2 of 2", L10n.T("onboarding.step.of", 2, 2));
         Assert.Equal("Screenshot is too large (10 MB limit)", ShareError.TooLarge(10).AlertTitle);
+    }
+
+    [GeneratedRegex("%[@d]")]
+    private static partial Regex Placeholder();
+
+    [Theory]
+    [InlineData("de")]
+    [InlineData("es")]
+    [InlineData("fr")]
+    [InlineData("bs")]
+    [InlineData("sr")]
+    [InlineData("sr-Cyrl")]
+    [InlineData("hr")]
+    public void EachTranslationHasEveryEnglishKeyWithTheSamePlaceholders(string code)
+    {
+        var english = L10n.TableForLocale("en")!;
+        // TableForLocale would fall back to a shorter name; the file itself must be there.
+        Assert.True(File.Exists(Path.Combine(L10n.ResourceDirectory, "shared", code + ".strings")));
+        var table = L10n.TableForLocale(code)!;
+
+        Assert.Equal(english.Keys.OrderBy(key => key), table.Keys.OrderBy(key => key));
+        var mismatched = english.Keys.Where(key =>
+            !Placeholder().Matches(english[key]).Select(match => match.Value)
+                .SequenceEqual(Placeholder().Matches(table[key]).Select(match => match.Value))).ToList();
+        Assert.Empty(mismatched);
+    }
+
+    [Fact]
+    public void TheChosenLanguageSpeaksAndSystemFallsBackToEnglish()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
+        new AppSettings(new JsonFileSettingsStore(path, AppSettings.RegisteredDefaults)).AppLanguage = AppLanguage.German;
+        // The app reads the language through the settings, as AppHost wires it.
+        var settings = new AppSettings(new JsonFileSettingsStore(path, AppSettings.RegisteredDefaults));
+        L10n.LanguageProvider = () => settings.AppLanguage;
+
+        Assert.Equal("Talvivex beenden", L10n.T("menu.quit"));
+
+        settings.AppLanguage = AppLanguage.System;
+        var uiCulture = CultureInfo.CurrentUICulture;
+        try
+        {
+            CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("ja-JP");
+            Assert.Equal("Quit Talvivex", L10n.T("menu.quit"));
+        }
+        finally
+        {
+            CultureInfo.CurrentUICulture = uiCulture;
+            File.Delete(path);
+        }
     }
 }
