@@ -25,9 +25,9 @@ public static class WindowDetector
         if (processId == excludedProcessId) return null;
         if (DwmGetWindowAttribute(hwnd, DwmwaCloaked, out int cloaked, sizeof(int)) == 0 && cloaked != 0) return null;
 
-        RECT rect = default;
+        NativeMethods.RECT rect = default;
         var framed = !AppSettings.Shared.IncludeWindowShadow
-            && DwmGetWindowAttribute(hwnd, DwmwaExtendedFrameBounds, out rect, Marshal.SizeOf<RECT>()) == 0;
+            && DwmGetWindowAttribute(hwnd, DwmwaExtendedFrameBounds, out rect, Marshal.SizeOf<NativeMethods.RECT>()) == 0;
         if (!framed && !GetWindowRect(hwnd, out rect)) return null;
         if (rect.Right - rect.Left < 1 || rect.Bottom - rect.Top < 1) return null;
 
@@ -50,24 +50,15 @@ public static class WindowDetector
         return candidates;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct RECT
-    {
-        public int Left;
-        public int Top;
-        public int Right;
-        public int Bottom;
-    }
-
     [DllImport("dwmapi.dll")]
-    private static extern int DwmGetWindowAttribute(nint hwnd, int attribute, out RECT value, int size);
+    private static extern int DwmGetWindowAttribute(nint hwnd, int attribute, out NativeMethods.RECT value, int size);
 
     [DllImport("dwmapi.dll")]
     private static extern int DwmGetWindowAttribute(nint hwnd, int attribute, out int value, int size);
 
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GetWindowRect(nint hwnd, out RECT rect);
+    private static extern bool GetWindowRect(nint hwnd, out NativeMethods.RECT rect);
 
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
