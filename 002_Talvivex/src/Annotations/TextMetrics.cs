@@ -111,6 +111,18 @@ public static class TextMetrics
 
     private static RectangleF MeasureInk(string text, double fontSize)
     {
+        using GraphicsPath path = new();
+        AddOutline(path, text, fontSize, PointF.Empty);
+        // Text that yields no outline, such as whitespace, measures as empty.
+        return path.PointCount == 0 ? RectangleF.Empty : path.GetBounds();
+    }
+
+    /// <summary>
+    /// Adds the glyph outlines of <paramref name="text"/> with their top at <paramref name="origin"/>:
+    /// the geometry measured here and filled by the export, so the two always agree.
+    /// </summary>
+    internal static void AddOutline(GraphicsPath path, string text, double fontSize, PointF origin)
+    {
         using FontFamily family = new(FontFamily);
         using StringFormat format = new(StringFormat.GenericTypographic)
         {
@@ -118,11 +130,8 @@ public static class TextMetrics
             FormatFlags = StringFormatFlags.NoWrap | StringFormatFlags.NoClip,
             Trimming = StringTrimming.None,
         };
-        using GraphicsPath path = new();
         // The size is passed as an em size, with the same family and style as ReadAscentRatio so
         // the two agree.
-        path.AddString(text, family, (int)FontStyle.Regular, (float)fontSize, PointF.Empty, format);
-        // Text that yields no outline, such as whitespace, measures as empty.
-        return path.PointCount == 0 ? RectangleF.Empty : path.GetBounds();
+        path.AddString(text, family, (int)FontStyle.Regular, (float)fontSize, origin, format);
     }
 }

@@ -9,6 +9,8 @@ namespace Talvivex.Settings;
 /// </summary>
 public sealed class JsonFileSettingsStore : ISettingsStore
 {
+    private static readonly JsonSerializerOptions WriteOptions = new() { WriteIndented = true };
+
     private readonly string _path;
     private readonly IReadOnlyDictionary<string, string> _defaults;
     private readonly Dictionary<string, string> _values;
@@ -73,7 +75,7 @@ public sealed class JsonFileSettingsStore : ISettingsStore
             // Written to a temp file and moved over the settings, so a crash mid-write leaves the
             // previous file whole.
             var temp = _path + ".tmp";
-            File.WriteAllText(temp, JsonSerializer.Serialize(_values, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(temp, JsonSerializer.Serialize(_values, WriteOptions));
             File.Move(temp, _path, overwrite: true);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
