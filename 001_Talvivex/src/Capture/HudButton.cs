@@ -25,15 +25,13 @@ public sealed class HudButton
             Width = size,
             Height = size,
             Padding = new Thickness(0),
-            CornerRadius = new CornerRadius(InPlaceCornerRadius),
+            CornerRadius = new CornerRadius(Annotations.InPlaceSpec.ButtonCornerRadius),
             BorderThickness = new Thickness(0),
             Background = EditorTheme.Brush(Microsoft.UI.Colors.Transparent),
             Content = _icon,
         };
         _button.Click += (_, _) => Invoked?.Invoke();
     }
-
-    private const double InPlaceCornerRadius = Annotations.InPlaceSpec.ButtonCornerRadius;
 
     public event Action? Invoked;
 

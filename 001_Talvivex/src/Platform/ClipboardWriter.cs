@@ -12,7 +12,6 @@ public static class ClipboardWriter
     private const uint LcsSrgb = 0x73524742;
     private const uint LcsGmImages = 4;
     private const int BitmapV5HeaderSize = 124;
-    private static readonly nint MessageOnlyParent = -3;
 
     /// <summary>The image as a 32-bit DIB with alpha (CF_DIBV5) and as PNG; false when the clipboard could not be written.</summary>
     public static bool CopyImage(Bitmap image)
@@ -90,7 +89,8 @@ public static class ClipboardWriter
     /// </summary>
     private static bool Write(params (uint Format, byte[] Data)[] entries)
     {
-        var owner = CreateWindowEx(0, "STATIC", null, 0, 0, 0, 0, 0, MessageOnlyParent, nint.Zero, nint.Zero, nint.Zero);
+        var owner = WindowClassInterop.CreateWindowEx(0, "STATIC", null, 0, 0, 0, 0, 0,
+            WindowClassInterop.HwndMessage, nint.Zero, nint.Zero, nint.Zero);
         if (owner == nint.Zero) return false;
         try
         {
@@ -136,10 +136,6 @@ public static class ClipboardWriter
     [DllImport("user32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool OpenClipboard(nint owner);
-
-    [DllImport("user32.dll", EntryPoint = "CreateWindowExW", CharSet = CharSet.Unicode)]
-    private static extern nint CreateWindowEx(uint extendedStyle, string className, string? windowName, uint style,
-        int x, int y, int width, int height, nint parent, nint menu, nint instance, nint parameter);
 
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]

@@ -28,20 +28,8 @@ public static class StartupController
     private static IReadOnlyList<string> DevelopmentRoots =>
         [Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "source")];
 
-    public static bool IsEnabled
-    {
-        get
-        {
-            try
-            {
-                return Router.Value.Current.IsEnabled;
-            }
-            catch (Exception exception) when (exception is SecurityException or IOException or UnauthorizedAccessException)
-            {
-                return false;
-            }
-        }
-    }
+    /// <summary>Both startup items read their state without throwing: a value that cannot be read counts as off.</summary>
+    public static bool IsEnabled => Router.Value.Current.IsEnabled;
 
     /// <summary>Whether the change took effect; a refused or failed change answers false.</summary>
     public static async Task<bool> TrySetEnabledAsync(bool enabled)

@@ -16,7 +16,8 @@ public static class WindowClassInterop
     public const string ActivateMessageName = "Talvivex.Activate";
 
     private const uint MF_SEPARATOR = 0x0800;
-    private static readonly nint HwndMessage = -3;
+    /// <summary>The parent that makes a window message-only.</summary>
+    internal static readonly nint HwndMessage = -3;
 
     public delegate nint WindowProcedure(nint hWnd, uint message, nint wParam, nint lParam);
 
@@ -129,7 +130,7 @@ public static class WindowClassInterop
     private static extern ushort RegisterClassEx(ref WNDCLASSEX windowClass);
 
     [DllImport("user32.dll", EntryPoint = "CreateWindowExW", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern nint CreateWindowEx(uint extendedStyle, string className, string windowName, uint style,
+    internal static extern nint CreateWindowEx(uint extendedStyle, string className, string? windowName, uint style,
         int x, int y, int width, int height, nint parent, nint menu, nint instance, nint parameter);
 
     [DllImport("kernel32.dll", EntryPoint = "GetModuleHandleW", CharSet = CharSet.Unicode)]
