@@ -12,8 +12,8 @@ namespace Talvivex.Capture;
 
 /// <summary>
 /// Runs a capture from start to end: freezes the displays, opens an overlay with the selection
-/// view over each, and finishes with copy, save or share, or a cancel. Keeps the last copied
-/// screenshot for the tray's "copy last". Call on the UI thread.
+/// view over each, and finishes with copy, save or share, or a cancel. Keeps the last copied,
+/// saved or shared screenshot for the tray's "copy last". Call on the UI thread.
 /// </summary>
 public sealed class CaptureCoordinator : IDisposable
 {
@@ -64,7 +64,7 @@ public sealed class CaptureCoordinator : IDisposable
         Open(CaptureMode.Screen, [display], wholeDisplay: true);
     }
 
-    /// <summary>Puts the last copied screenshot on the clipboard again.</summary>
+    /// <summary>Puts the last copied, saved or shared screenshot on the clipboard.</summary>
     public void CopyLastScreenshot()
     {
         if (_lastScreenshot is null) return;
@@ -104,6 +104,8 @@ public sealed class CaptureCoordinator : IDisposable
         if (frames.Count == 0)
         {
             Hud.Show(L10n.T("error.capture"), HudTone.Failure);
+            // No overlay opened, so End has nothing to close; the host still hears the capture is over.
+            SessionEnded?.Invoke(this, EventArgs.Empty);
             return;
         }
 
@@ -152,8 +154,7 @@ public sealed class CaptureCoordinator : IDisposable
         var copied = TryCopy(image);
         if (copied)
         {
-            _lastScreenshot?.Dispose();
-            _lastScreenshot = image.Clone();
+            KeepLast(image);
             AnalyticsClient.Shared?.TrackScreenshotCopied();
         }
         End(completed: true);
@@ -164,6 +165,7 @@ public sealed class CaptureCoordinator : IDisposable
     {
         using var image = view.RenderedSelection();
         if (image is null) return;
+        KeepLast(image);
         End(completed: true);
         try
         {
@@ -184,6 +186,7 @@ public sealed class CaptureCoordinator : IDisposable
         // The share runs on after the overlay has closed and owns the image until it is done.
         var image = view.RenderedSelection();
         if (image is null) return;
+        KeepLast(image);
         End(completed: true);
         ShareCoordinator.ShareSelection(image, _settings);
     }
@@ -205,6 +208,13 @@ public sealed class CaptureCoordinator : IDisposable
         else AnalyticsClient.Shared?.TrackCaptureAbandoned(mode);
         WorkingSetTrim.Schedule(TrimDelay);
         SessionEnded?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>A copy, because the caller disposes or hands on its image.</summary>
+    private void KeepLast(Bitmap image)
+    {
+        _lastScreenshot?.Dispose();
+        _lastScreenshot = image.Clone();
     }
 
     private static bool TryCopy(Bitmap image)

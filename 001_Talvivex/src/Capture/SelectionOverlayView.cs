@@ -1049,8 +1049,8 @@ public sealed class SelectionOverlayView : UserControl, IDisposable
         // _baseFrame is the clipped pixel rect, not the raw selection. ToImage and the draw
         // transform line up with the cropped bitmap only because of this.
         _baseFrame = pixelRect;
-        _tool = null;
-        // Colour and width are taken from saved settings each time a session starts.
+        // Tool, colour and width are taken from saved settings each time a session starts.
+        _tool = AppSettings.Shared.AnnotationTool;
         _color = AppSettings.Shared.AnnotationColor;
         _strokeWidth = AnnotationStyle.ClampStrokeWidth(AppSettings.Shared.AnnotationStrokeWidth);
         // Resetting both modes to None makes the next LayoutBars see a change and rebuild both
