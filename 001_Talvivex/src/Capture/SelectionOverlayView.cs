@@ -668,8 +668,9 @@ public sealed class SelectionOverlayView : UserControl, IDisposable
                 _captured = captured;
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            AppLog.Write("overlay.capture", ex);
             _captured = null;
         }
 
@@ -912,11 +913,13 @@ public sealed class SelectionOverlayView : UserControl, IDisposable
 
     /// <summary>
     /// Resources are recreated on device loss. Cached CanvasBitmaps belong to the old device, so
-    /// they are dropped here and rebuilt lazily on the next draw.
+    /// they are dropped here and rebuilt lazily on the next draw; the captured screenshot they are
+    /// built from is kept.
     /// </summary>
     private void OnCreateResources(CanvasControl sender, Microsoft.Graphics.Canvas.UI.CanvasCreateResourcesEventArgs args)
     {
-        ReleaseFrozen();
+        _frozen?.Dispose();
+        _frozen = null;
         ReleaseSessionBitmaps();
     }
 
@@ -1360,9 +1363,10 @@ public sealed class SelectionOverlayView : UserControl, IDisposable
             case Interaction.MoveSelection when _hasDragOriginRect:
             {
                 // The offset is taken from the drag start and applied to the rect saved at press
-                // time. The move does not accumulate rounding from step to step.
+                // time. The move does not accumulate rounding from step to step. The rect is
+                // display-local, so it is kept inside the display's own size, not its desktop bounds.
                 var delta = new PointF(global.X - _dragOriginGlobal.X, global.Y - _dragOriginGlobal.Y);
-                _selection.SetRect(TranslateKeepingInside(_dragOriginRect, delta, _display.Bounds));
+                _selection.SetRect(TranslateKeepingInside(_dragOriginRect, delta, new RectangleF(PointF.Empty, _display.Bounds.Size)));
                 break;
             }
             case Interaction.ResizeSelection when _hasDragOriginRect:

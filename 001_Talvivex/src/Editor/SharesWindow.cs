@@ -130,6 +130,7 @@ public sealed class SharesWindow : IDisposable {
     private readonly Grid _root;
     private readonly TextBlock _header;
     private readonly StackPanel _list;
+    private readonly ShareHistoryStore _history;
     private bool _disposed;
 
     private static FrameworkElement BuildEmptyState() {
@@ -270,9 +271,10 @@ public sealed class SharesWindow : IDisposable {
         // Clears the static slot only if it still points to this window, so a newer instance is
         // never dropped.
         _window.Closed += (_, _) => { Dispose(); if (ReferenceEquals(_current, this)) _current = null; };
-        // The window subscribes to whichever service is cached now; if it is replaced later,
-        // Dispose unsubscribes from the new one.
-        ShareCoordinator.Service.History.Changed += OnHistoryChanged;
+        // The window subscribes to whichever service is cached now and keeps that history, so
+        // Dispose unsubscribes from it even if the service is replaced later.
+        _history = ShareCoordinator.Service.History;
+        _history.Changed += OnHistoryChanged;
         Refresh();
         _window.Activate();
     }
@@ -325,8 +327,7 @@ public sealed class SharesWindow : IDisposable {
         // call.
         if (_disposed) return;
         _disposed = true;
-        var history = ShareCoordinator.Service.History;
         // Unsubscribing stops the history from keeping this closed window alive and refreshing it.
-        if (history != null) history.Changed -= OnHistoryChanged;
+        if (_history != null) _history.Changed -= OnHistoryChanged;
     }
 }

@@ -274,12 +274,14 @@ public sealed class TrayController : IDisposable
 
         _disposed = true;
         HotKeys.Dispose();
+        // The icon is removed whoever owns the window: the shell keeps it registered until a
+        // NIM_DELETE for this window and id.
+        if (_window != IntPtr.Zero && _visible)
+        {
+            Notify(NativeMethods.NIM_DELETE);
+        }
         if (_window != IntPtr.Zero && _ownsWindow)
         {
-            if (_visible)
-            {
-                Notify(NativeMethods.NIM_DELETE);
-            }
             WindowClassInterop.DestroyWindow(_window);
             WindowClassInterop.UnregisterClass(_className, IntPtr.Zero);
         }
