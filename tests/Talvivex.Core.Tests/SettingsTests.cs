@@ -99,6 +99,11 @@ public sealed class SettingsTests : IDisposable
         Assert.Equal(undo, reopened.EditorShortcut(EditorShortcutKind.Copy));
         Assert.Equal(EditorShortcutKind.Undo, EditorShortcuts.Action(copy.VirtualKey, copy.Modifiers, reopened));
         Assert.Equal(EditorShortcutKind.Copy, EditorShortcuts.Action(undo.VirtualKey, undo.Modifiers, reopened));
+
+        // Copy's default is now Undo's, so Copy displaced from another key takes Save's old one.
+        var save = settings.EditorShortcut(EditorShortcutKind.Save);
+        EditorShortcutKinds.Assign(EditorShortcutKind.Save, undo, settings);
+        Assert.Equal(save, Open().EditorShortcut(EditorShortcutKind.Copy));
     }
 
     [Fact]

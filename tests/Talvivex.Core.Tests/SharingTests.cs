@@ -141,6 +141,22 @@ public sealed class SharingTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AMarkedUploadIsSavedAndAnnounced()
+    {
+        var history = new ShareHistoryStore(_temp.File("shares.json"));
+        history.Add(new ShareRecord("share-1", "https://example.invalid/s/1", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(3), ShareStatus.Failed));
+        await history.Flush();
+        var changes = 0;
+        history.Changed += (_, _) => changes++;
+
+        Assert.True(history.MarkUploaded("share-1"));
+        await history.Flush();
+
+        Assert.Equal(1, changes);
+        Assert.Equal(ShareStatus.Uploaded, new ShareHistoryStore(_temp.File("shares.json")).RecordWithId("share-1")?.Status);
+    }
+
+    [Fact]
     public async Task ABusyUploadIsRetriedOnceWithTheSameIdempotencyKey()
     {
         var handler = new BusyOnceHandler();

@@ -82,4 +82,53 @@ public sealed class TelemetryTests : IAsyncLifetime
         Assert.Equal("installation-1", report.GetProperty("installationId").GetString());
         Assert.Empty(Directory.GetFiles(reports, "*.json"));
     }
+
+    [Fact]
+    public void ASignalLogLongerThanOneLaunchIsSentOnceAcrossLaunches()
+    {
+        var reporter = new CrashReporter(_settings, new HttpClient(), () => "installation-1", _temp.File("signals"));
+        reporter.EnsureSignalLog();
+        for (var index = 0; index < CrashReporter.MaxUploadsPerLaunch; index++)
+            reporter.AppendSignalEntry("signal", "SIGSEGV", $"access violation {index}", ["at Render()"]);
+
+        reporter.UploadPendingReports();
+        reporter.UploadPendingReports();
+
+        Assert.Equal(Enumerable.Range(0, CrashReporter.MaxUploadsPerLaunch).Select(index => $"access violation {index}"),
+            _server.Store.Crashes.Select(report => report.GetProperty("reason").GetString()));
+        Assert.All(_server.Store.Crashes, report => Assert.Equal("SIGSEGV", report.GetProperty("exceptionName").GetString()));
+        Assert.False(File.Exists(reporter.SignalLogPath));
+    }
+
+    [Fact]
+    public void AnUnobservedTaskFaultIsReportedUnderItsOwnException()
+    {
+        var reports = _temp.File("tasks");
+        var reporter = new CrashReporter(_settings, new HttpClient(), () => "installation-1", reports);
+        reporter.Install();
+        try
+        {
+            for (var attempt = 0; attempt < 10 && !Directory.GetFiles(reports, "*.json").Any(); attempt++)
+            {
+                FaultUnobserved();
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+            }
+        }
+        finally
+        {
+            reporter.Uninstall();
+        }
+
+        reporter.UploadPendingReports();
+
+        var report = _server.Store.Crashes.First();
+        Assert.Equal("task", report.GetProperty("kind").GetString());
+        Assert.Equal(typeof(TimeoutException).FullName, report.GetProperty("exceptionName").GetString());
+        Assert.Equal("render timed out", report.GetProperty("reason").GetString());
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void FaultUnobserved() =>
+        Task.Run(() => throw new TimeoutException("render timed out")).ContinueWith(_ => { }).Wait();
 }

@@ -149,10 +149,10 @@ public static class BrandMarkGeometry
                 foreach (var segment in segments)
                 {
                     nearest = Math.Min(nearest, segment.DistanceTo(cx, cy));
-                    // Once inside a stroke further segments cannot raise coverage above 1, so the
-                    // scan stops early; nearest is then exact only up to that point, which Falloff
-                    // ignores.
-                    if (nearest <= strokeRadius)
+                    // Once at full coverage (half a pixel inside the stroke) further segments
+                    // cannot raise it, so the scan stops early; nearest is then exact only up to
+                    // that point, which Falloff ignores.
+                    if (nearest <= strokeRadius - 0.5)
                     {
                         break;
                     }

@@ -74,10 +74,10 @@ public static class HotKeyBindings
     /// </summary>
     public const uint SlotIdOffset = 1;
     /// <summary>
-    /// With the offset, the largest slot gives id 0xC000, the first value outside the application
+    /// With the offset, the largest slot gives id 0xBFFF, the last value inside the application
     /// hotkey id range of 0x0000 to 0xBFFF.
     /// </summary>
-    public const uint MaximumSlot = 0xBFFF;
+    public const uint MaximumSlot = 0xBFFF - SlotIdOffset;
 
     public static uint Win32Modifiers(ShortcutModifiers modifiers)
     {

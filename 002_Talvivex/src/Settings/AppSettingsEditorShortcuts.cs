@@ -47,7 +47,7 @@ public static class AppSettingsEditorShortcuts
     /// <summary>
     /// Assigns <paramref name="shortcut"/> to <paramref name="kind"/>. When another shortcut already
     /// owns it, that one reverts to its own default — or inherits <paramref name="kind"/>'s previous
-    /// shortcut when its default is the requested shortcut.
+    /// shortcut when its default is the requested shortcut or held by a third kind.
     /// </summary>
     public static void SetEditorShortcut(this AppSettings settings, EditorShortcutKind kind, KeyboardShortcut shortcut)
     {
@@ -64,9 +64,12 @@ public static class AppSettingsEditorShortcuts
             // Only effective shortcuts are compared, so a kind still on its default can also be
             // displaced.
             if (settings.EditorShortcut(other) != shortcut) continue;
-            // If the displaced kind's default is the requested shortcut, reverting it would
-            // recreate the clash, so it takes the previous shortcut instead, making the two swap.
-            Store(EditorShortcutKinds.DefaultShortcut(other) == shortcut
+            // If the displaced kind's default is the requested shortcut, or a third kind holds
+            // that default now, reverting it would recreate a clash, so it takes the previous
+            // shortcut instead, making the two swap.
+            var defaultHeld = EditorShortcutKinds.All.Any(third =>
+                third != other && third != kind && settings.EditorShortcut(third) == EditorShortcutKinds.DefaultShortcut(other));
+            Store(EditorShortcutKinds.DefaultShortcut(other) == shortcut || defaultHeld
                 ? previousShortcut
                 : EditorShortcutKinds.DefaultShortcut(other), other, overrides);
             break;

@@ -61,6 +61,8 @@ public sealed class ShareHistoryStore
         if (_records[index].Status == ShareStatus.Expired)
             return false;
         _records[index].Status = ShareStatus.Uploaded;
+        Save();
+        Changed?.Invoke(this, EventArgs.Empty);
         return true;
     }
 

@@ -80,7 +80,9 @@ public sealed class ScreenshotStore
         ArgumentNullException.ThrowIfNull(image);
 
         // Encoding runs before the directory is touched, so a failed encode leaves nothing behind.
-        var encoded = await ImageEncoding.DataAsync(image, Format).ConfigureAwait(false);
+        // The format is read once, so the name always matches the bytes encoded.
+        var format = Format;
+        var encoded = await ImageEncoding.DataAsync(image, format).ConfigureAwait(false);
 
         if (encoded is not { } data)
         {
@@ -93,9 +95,8 @@ public sealed class ScreenshotStore
             {
                 var directory = Directory;
                 System.IO.Directory.CreateDirectory(directory);
-                // Format is read at write time, so a change made during encoding applies to the
-                // name but not to the bytes that were already encoded.
-                return WriteUnique(data, directory, date ?? DateTimeOffset.Now, Format);
+                // A format change made during encoding applies to the next save.
+                return WriteUnique(data, directory, date ?? DateTimeOffset.Now, format);
             })
             .ConfigureAwait(false);
     }

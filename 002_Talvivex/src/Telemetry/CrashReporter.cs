@@ -327,8 +327,9 @@ public sealed class CrashReporter
         object? sender,
         UnobservedTaskExceptionEventArgs args)
     {
-        // Message and stack come from the aggregate wrapper, not from the inner exceptions.
-        var exception = args.Exception;
+        // The aggregate wrapper was never thrown, so type, message and stack come from the
+        // exception it carries.
+        var exception = args.Exception.InnerException ?? args.Exception;
         Persist(
             kind: "task",
             exceptionName: exception.GetType().FullName ?? exception.GetType().Name,
@@ -407,8 +408,7 @@ public sealed class CrashReporter
         string? appVersion = null, osVersion = null, arch = null;
         if (lines.Count > 0 && lines[0].StartsWith("version=", StringComparison.Ordinal))
         {
-            // Values are cut at spaces, so a reason containing spaces keeps only its first word. A
-            // key whose '=' is at position 0 or missing is skipped.
+            // Values are cut at spaces. A key whose '=' is at position 0 or missing is skipped.
             foreach (var pair in lines[0].Split(' ', StringSplitOptions.RemoveEmptyEntries))
             {
                 var equals = pair.IndexOf('=');
@@ -436,7 +436,16 @@ public sealed class CrashReporter
         var reason = string.Empty;
         if (lines.Count > 0 && lines[0].StartsWith("kind=", StringComparison.Ordinal))
         {
-            foreach (var pair in lines[0].Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            // The reason is written last and may hold spaces, so it is the rest of the line.
+            var fields = lines[0];
+            var reasonAt = fields.IndexOf(" reason=", StringComparison.Ordinal);
+            if (reasonAt >= 0)
+            {
+                reason = fields[(reasonAt + " reason=".Length)..];
+                fields = fields[..reasonAt];
+            }
+
+            foreach (var pair in fields.Split(' ', StringSplitOptions.RemoveEmptyEntries))
             {
                 var equals = pair.IndexOf('=');
                 if (equals <= 0)
@@ -618,11 +627,24 @@ public sealed class CrashReporter
             allSent = true;
         }
 
-        // A backlog larger than one launch's cap stays put rather than being
-        // truncated.
+        // A backlog larger than one launch's cap keeps the entries not yet sent for the next
+        // launch; the sent ones are dropped so they do not go out again.
         if (allSent && entries.Count <= MaxUploadsPerLaunch)
         {
             AppPaths.Delete(SignalLogPath);
+        }
+        else if (allSent)
+        {
+            try
+            {
+                File.WriteAllText(SignalLogPath, string.Concat(entries.Skip(MaxUploadsPerLaunch).Select(entry => SignalLogEntryMarker + entry)));
+            }
+            catch (IOException)
+            {
+            }
+            catch (UnauthorizedAccessException)
+            {
+            }
         }
     }
 
