@@ -328,6 +328,6 @@ public sealed class SharesWindow : IDisposable {
         if (_disposed) return;
         _disposed = true;
         // Unsubscribing stops the history from keeping this closed window alive and refreshing it.
-        if (_history != null) _history.Changed -= OnHistoryChanged;
+        _history.Changed -= OnHistoryChanged;
     }
 }

@@ -64,14 +64,14 @@ public static class AppSettingsEditorShortcuts
             // Only effective shortcuts are compared, so a kind still on its default can also be
             // displaced.
             if (settings.EditorShortcut(other) != shortcut) continue;
-            // If the displaced kind's default is the requested shortcut, or a third kind holds
-            // that default now, reverting it would recreate a clash, so it takes the previous
-            // shortcut instead, making the two swap.
-            var defaultHeld = EditorShortcutKinds.All.Any(third =>
-                third != other && third != kind && settings.EditorShortcut(third) == EditorShortcutKinds.DefaultShortcut(other));
-            Store(EditorShortcutKinds.DefaultShortcut(other) == shortcut || defaultHeld
+            // If any kind holds the displaced kind's default now (the displaced kind itself, when
+            // that default is the requested shortcut, or a third kind), reverting it would
+            // recreate a clash, so it takes the previous shortcut instead, making the two swap.
+            // When the holder is the requested kind, its previous shortcut is that default anyway.
+            var otherDefault = EditorShortcutKinds.DefaultShortcut(other);
+            Store(EditorShortcuts.Action(otherDefault.VirtualKey, otherDefault.Modifiers, settings) is not null
                 ? previousShortcut
-                : EditorShortcutKinds.DefaultShortcut(other), other, overrides);
+                : otherDefault, other, overrides);
             break;
         }
 
