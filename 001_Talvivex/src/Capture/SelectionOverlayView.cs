@@ -1921,7 +1921,7 @@ public sealed class SelectionOverlayView : UserControl, IDisposable
                      "TextControlBorderBrushFocused", "TextControlBorderBrushDisabled"
                  })
         {
-            box.Resources[(object)key] = none;
+            box.Resources[key] = none;
         }
 
         foreach (var key in new[]
@@ -1930,14 +1930,14 @@ public sealed class SelectionOverlayView : UserControl, IDisposable
                      "TextControlForegroundFocused", "TextControlForegroundDisabled"
                  })
         {
-            box.Resources[(object)key] = text;
+            box.Resources[key] = text;
         }
 
         var zeroThickness = new Thickness(0);
-        box.Resources[(object)"TextControlBorderThemeThickness"] = zeroThickness;
-        box.Resources[(object)"TextControlBorderThemeThicknessFocused"] = zeroThickness;
-        box.Resources[(object)"TextControlThemePadding"] = zeroThickness;
-        box.Resources[(object)"TextControlThemeMinHeight"] = 0d;
+        box.Resources["TextControlBorderThemeThickness"] = zeroThickness;
+        box.Resources["TextControlBorderThemeThicknessFocused"] = zeroThickness;
+        box.Resources["TextControlThemePadding"] = zeroThickness;
+        box.Resources["TextControlThemeMinHeight"] = 0d;
     }
 
     private static double SnapToDevice(double value, double scale) =>

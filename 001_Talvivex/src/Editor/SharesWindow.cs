@@ -203,8 +203,7 @@ public sealed class SharesWindow : IDisposable {
             } catch (Exception e) when (e is not OutOfMemoryException) { AppLog.Write("share thumbnail", e); }
         }
 
-        var glyph = new FontIcon { Glyph = "\uE91B", FontSize = 20, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Foreground = EditorTheme.Brush(EditorTheme.SecondaryText) };
-        return glyph;
+        return new FontIcon { Glyph = "\uE91B", FontSize = 20, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Foreground = EditorTheme.Brush(EditorTheme.SecondaryText) };
     }
 
     private static Button ActionButton(string glyph, string tooltip, Windows.UI.Color? tint, Action action) {

@@ -25,13 +25,13 @@ public static class OnboardingKeycaps
         // Capacity 5 covers the four possible modifiers plus the main key, so the list never
         // regrows.
         var caps = new List<OnboardingKeycap>(capacity: 5);
-        if (shortcut.Modifiers.HasFlag(ShortcutModifiers.Control) == true)
+        if (shortcut.Modifiers.HasFlag(ShortcutModifiers.Control))
             caps.Add(new OnboardingKeycap("CTRL", "Ctrl", "CONTROL"));
-        if (shortcut.Modifiers.HasFlag(ShortcutModifiers.Alt) == true)
+        if (shortcut.Modifiers.HasFlag(ShortcutModifiers.Alt))
             caps.Add(new OnboardingKeycap("ALT", "Alt", "ALT"));
-        if (shortcut.Modifiers.HasFlag(ShortcutModifiers.Shift) == true)
+        if (shortcut.Modifiers.HasFlag(ShortcutModifiers.Shift))
             caps.Add(new OnboardingKeycap("SHIFT", "Shift", "SHIFT"));
-        if (shortcut.Modifiers.HasFlag(ShortcutModifiers.Win) == true)
+        if (shortcut.Modifiers.HasFlag(ShortcutModifiers.Win))
             caps.Add(new OnboardingKeycap("WIN", "Win", "WINDOWS"));
 
         // The main key is always added last and always accented, so trimming from the front can
