@@ -313,8 +313,8 @@ public sealed class SelectionOverlayView : UserControl, IDisposable
         Background = EditorTheme.Brush(WUColor.FromArgb(216, 28, 28, 30)),
         BorderBrush = EditorTheme.Brush(WUColor.FromArgb(56, 255, 255, 255)),
         BorderThickness = new Thickness(1),
-        CornerRadius = new CornerRadius(10),
-        Padding = new Thickness(8),
+        CornerRadius = new CornerRadius(InPlaceSpec.CornerRadius),
+        Padding = new Thickness(InPlaceSpec.Padding),
         HorizontalAlignment = HorizontalAlignment.Left,
         VerticalAlignment = VerticalAlignment.Top,
         Visibility = Visibility.Collapsed,
@@ -391,8 +391,8 @@ public sealed class SelectionOverlayView : UserControl, IDisposable
             return;
         }
 
-        var horizontalSize = new SizeF((float)InPlaceSpec.HorizontalWidthFor(horizontalMode), 44);
-        var verticalSize = new SizeF(44, (float)InPlaceSpec.VerticalBarHeight(InPlaceSpec.VerticalToolsFor(verticalMode).Count));
+        var horizontalSize = new SizeF((float)InPlaceSpec.HorizontalWidthFor(horizontalMode), (float)InPlaceSpec.BarThickness);
+        var verticalSize = new SizeF((float)InPlaceSpec.BarThickness, (float)InPlaceSpec.VerticalBarHeight(InPlaceSpec.VerticalToolsFor(verticalMode).Count));
         var placement = BarAnchor.Resolve(selection, container, horizontalSize, verticalSize);
 
         if (horizontalMode != InPlaceBarMode.None)
@@ -447,7 +447,7 @@ public sealed class SelectionOverlayView : UserControl, IDisposable
 
         foreach (var tool in InPlaceSpec.VerticalToolsFor(mode))
         {
-            var button = new HudButton(GlyphFor(tool), 28)
+            var button = new HudButton(GlyphFor(tool), InPlaceSpec.ButtonSize)
             {
                 Tooltip = TooltipText.Build(
                     L10n.T(AnnotationTools.LocalizedNameKey(tool)),
@@ -475,11 +475,11 @@ public sealed class SelectionOverlayView : UserControl, IDisposable
 
         if (mode == InPlaceBarMode.Full)
         {
-            _styleButton = new HudButton("\uE790", 28) { Tooltip = L10n.T("editor.style") };
+            _styleButton = new HudButton("\uE790", InPlaceSpec.ButtonSize) { Tooltip = L10n.T("editor.style") };
             _styleButton.Invoked += ShowColorPopup;
             _horizontalRow.Children.Add(_styleButton.Root);
 
-            _thicknessButton = new HudButton("\uE9E9", 28) { Tooltip = L10n.T("editor.strokeWidth") };
+            _thicknessButton = new HudButton("\uE9E9", InPlaceSpec.ButtonSize) { Tooltip = L10n.T("editor.strokeWidth") };
             _thicknessButton.Invoked += ToggleThicknessPopup;
             _horizontalRow.Children.Add(_thicknessButton.Root);
 
@@ -491,28 +491,28 @@ public sealed class SelectionOverlayView : UserControl, IDisposable
                 VerticalAlignment = VerticalAlignment.Center
             });
 
-            _undoButton = new HudButton("\uE7A7", 28) { Tooltip = ActionTooltip(EditorShortcutKind.Undo) };
+            _undoButton = new HudButton("\uE7A7", InPlaceSpec.ButtonSize) { Tooltip = ActionTooltip(EditorShortcutKind.Undo) };
             _undoButton.Invoked += Undo;
             _horizontalRow.Children.Add(_undoButton.Root);
 
-            _redoButton = new HudButton("\uE7A6", 28) { Tooltip = ActionTooltip(EditorShortcutKind.Redo) };
+            _redoButton = new HudButton("\uE7A6", InPlaceSpec.ButtonSize) { Tooltip = ActionTooltip(EditorShortcutKind.Redo) };
             _redoButton.Invoked += Redo;
             _horizontalRow.Children.Add(_redoButton.Root);
         }
 
-        var share = new HudButton("\uE72D", 28) { Tooltip = ActionTooltip(EditorShortcutKind.Share) };
+        var share = new HudButton("\uE72D", InPlaceSpec.ButtonSize) { Tooltip = ActionTooltip(EditorShortcutKind.Share) };
         share.Invoked += () => ShareRequested?.Invoke();
         _horizontalRow.Children.Add(share.Root);
 
-        var copy = new HudButton("\uE8C8", 28) { Tooltip = ActionTooltip(EditorShortcutKind.Copy) };
+        var copy = new HudButton("\uE8C8", InPlaceSpec.ButtonSize) { Tooltip = ActionTooltip(EditorShortcutKind.Copy) };
         copy.Invoked += () => CopyRequested?.Invoke();
         _horizontalRow.Children.Add(copy.Root);
 
-        var save = new HudButton("\uE74E", 28) { Tooltip = ActionTooltip(EditorShortcutKind.Save) };
+        var save = new HudButton("\uE74E", InPlaceSpec.ButtonSize) { Tooltip = ActionTooltip(EditorShortcutKind.Save) };
         save.Invoked += () => SaveRequested?.Invoke();
         _horizontalRow.Children.Add(save.Root);
 
-        var close = new HudButton("\uE711", 28) { Tooltip = ActionTooltip(EditorShortcutKind.CloseOverlay) };
+        var close = new HudButton("\uE711", InPlaceSpec.ButtonSize) { Tooltip = ActionTooltip(EditorShortcutKind.CloseOverlay) };
         close.Invoked += () => Cancelled?.Invoke();
         _horizontalRow.Children.Add(close.Root);
     }
@@ -580,13 +580,13 @@ public sealed class SelectionOverlayView : UserControl, IDisposable
         _horizontalRow = new StackPanel
         {
             Orientation = Orientation.Horizontal,
-            Spacing = 4,
+            Spacing = InPlaceSpec.Spacing,
             VerticalAlignment = VerticalAlignment.Center
         };
         _verticalColumn = new StackPanel
         {
             Orientation = Orientation.Vertical,
-            Spacing = 4
+            Spacing = InPlaceSpec.Spacing
         };
         _horizontalBar = BuildBar(_horizontalRow);
         _verticalBar = BuildBar(_verticalColumn);
@@ -1827,7 +1827,7 @@ public sealed class SelectionOverlayView : UserControl, IDisposable
 
         var barLeft = _horizontalBar.Margin.Left;
         var barTop = _horizontalBar.Margin.Top;
-        var barH = _horizontalBar.Height > 0 ? _horizontalBar.Height : 44;
+        var barH = _horizontalBar.Height > 0 ? _horizontalBar.Height : InPlaceSpec.BarThickness;
 
         // Prefer above the toolbar; fall back to below, clamped to the display.
         var top = barTop - height - PopupGap;

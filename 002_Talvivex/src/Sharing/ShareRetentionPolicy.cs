@@ -1,9 +1,11 @@
+using Talvivex.Generated;
+
 namespace Talvivex.Sharing;
 
 public static class ShareRetentionPolicy
 {
-    public static int FreeMaximumDays => 7;
-    public static int ProMaximumDays => 90;
+    public static int FreeMaximumDays => TalvivexConfig.Sharing.FreeRetentionDays;
+    public static int ProMaximumDays => TalvivexConfig.Sharing.ProRetentionDays;
     /// <summary>
     /// MaximumDays and AvailableOptions always describe the free tier, whatever the user's
     /// entitlement.
