@@ -19,7 +19,6 @@ using Talvivex.Utilities;
 using Windows.ApplicationModel.DataTransfer;
 using WinRT.Interop;
 
-using LoginItem = Talvivex.Platform.StartupController;
 using AnalyticsClient = Talvivex.Telemetry.AnalyticsClient;
 using AnnotationColor = Talvivex.Settings.AnnotationColor;
 using AnnotationColorNames = Talvivex.Annotations.AnnotationColorNames;
@@ -331,12 +330,12 @@ public sealed class SettingsWindow : IDisposable
         StackPanel page = new() {Spacing = 8};
         page.Children.Add(SettingsRows.Card(
             SettingsRows.Row(L10n.T("settings.login.label"), null,
-                SettingsRows.GuardedSwitchAsync(LoginItem.IsEnabled, async enabled =>
+                SettingsRows.GuardedSwitchAsync(StartupController.IsEnabled, async enabled =>
                 {
                     // The switch shows the result of the system call. When enabling or disabling
                     // at startup fails, it returns false after warning the user, so the switch
                     // shows the unchanged state.
-                    if (await LoginItem.TrySetEnabledAsync(enabled))
+                    if (await StartupController.TrySetEnabledAsync(enabled))
                     {
                         return true;
                     }
