@@ -29,7 +29,7 @@ public sealed class AppHost : IDisposable
     private readonly MicrosoftStoreProEntitlementProvider _pro;
     private readonly EventHandler _proChanged;
     /// <summary>Briefly shows the tray icon at launch when
-    /// ShowMenuBarIcon is off.</summary>
+    /// ShowTrayIcon is off.</summary>
     private static readonly TimeSpan LaunchPreviewDuration = TimeSpan.FromSeconds(10);
 
     /// <summary>
@@ -179,7 +179,7 @@ public sealed class AppHost : IDisposable
     /// </summary>
     private void ApplyTrayVisibility(bool atLaunch = false)
     {
-        if (_settings.ShowMenuBarIcon)
+        if (_settings.ShowTrayIcon)
         {
             // Stopping the timer keeps a pending launch preview from hiding an icon that the user
             // has just turned on.
@@ -212,7 +212,7 @@ public sealed class AppHost : IDisposable
             timer.Stop();
             // The setting is checked again at tick time, because the user may have turned the icon
             // on during the preview.
-            if (!_settings.ShowMenuBarIcon)
+            if (!_settings.ShowTrayIcon)
             {
                 _tray.ApplyVisibility(visible: false);
             }

@@ -26,7 +26,7 @@ public sealed class SettingsTests : IDisposable
 
         var json = JsonDocument.Parse(File.ReadAllText(SettingsFile)).RootElement;
         Assert.Equal("jpeg", json.GetProperty(AppSettings.Keys.SaveFormat).GetString());
-        Assert.False(json.TryGetProperty(AppSettings.Keys.ShowMenuBarIcon, out _));
+        Assert.False(json.TryGetProperty(AppSettings.Keys.ShowTrayIcon, out _));
 
         var reopened = Open();
         Assert.Equal(ImageFormat.Jpeg, reopened.SaveFormat);
@@ -34,7 +34,7 @@ public sealed class SettingsTests : IDisposable
         Assert.Equal(6.5, reopened.AnnotationStrokeWidth);
         Assert.Equal(new KeyboardShortcut(0x57, ShortcutModifiers.Control | ShortcutModifiers.Alt), reopened.CaptureWindowShortcut);
         // Never written: the registered defaults answer.
-        Assert.True(reopened.ShowMenuBarIcon);
+        Assert.True(reopened.ShowTrayIcon);
         Assert.Equal(KeyboardShortcut.DefaultCapture, reopened.CaptureShortcut);
         Assert.Equal(ImageFormat.Png, reopened.UploadFormat);
         Assert.False(reopened.Has(AppSettings.Keys.UploadFormat));
@@ -56,10 +56,10 @@ public sealed class SettingsTests : IDisposable
     {
         File.WriteAllText(SettingsFile, "{ not json");
         var settings = Open();
-        Assert.True(settings.ShowMenuBarIcon);
+        Assert.True(settings.ShowTrayIcon);
 
-        settings.ShowMenuBarIcon = false;
-        Assert.False(Open().ShowMenuBarIcon);
+        settings.ShowTrayIcon = false;
+        Assert.False(Open().ShowTrayIcon);
     }
 
     [Fact]

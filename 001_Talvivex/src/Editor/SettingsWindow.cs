@@ -343,7 +343,7 @@ public sealed class SettingsWindow : IDisposable
                     return false;
                 })),
             SettingsRows.Row(L10n.T("settings.menuBar.label"), L10n.T("settings.menuBar.hint"),
-                SettingsRows.Switch(_settings.ShowMenuBarIcon, value => _settings.ShowMenuBarIcon = value)),
+                SettingsRows.Switch(_settings.ShowTrayIcon, value => _settings.ShowTrayIcon = value)),
             SettingsRows.Row(L10n.T("settings.analytics.label"), L10n.T("settings.analytics.hint"),
                 SettingsRows.Switch(_settings.SendAnalytics,
                     value =>

@@ -25,7 +25,7 @@ public sealed class AppSettings
         public const string IncludeCursor = "includeCursor";
         public const string ApiBaseUrl = "apiBaseURL";
         public const string SendAnalytics = "sendAnalytics";
-        public const string ShowMenuBarIcon = "showMenuBarIcon";
+        public const string ShowTrayIcon = "showMenuBarIcon";
         public const string IncludeWindowShadow = "includeWindowShadow";
         public const string AnnotationTool = "annotationTool";
         public const string AnnotationStrokeWidth = "annotationStrokeWidth";
@@ -144,10 +144,10 @@ public sealed class AppSettings
         set { SetFlag(Keys.IncludeCursor, value); PostChange(); }
     }
 
-    public bool ShowMenuBarIcon
+    public bool ShowTrayIcon
     {
-        get => GetFlag(Keys.ShowMenuBarIcon, true);
-        set { SetFlag(Keys.ShowMenuBarIcon, value); PostChange(); }
+        get => GetFlag(Keys.ShowTrayIcon, true);
+        set { SetFlag(Keys.ShowTrayIcon, value); PostChange(); }
     }
 
     public bool IncludeWindowShadow
@@ -340,7 +340,7 @@ public sealed class AppSettings
             [Keys.IncludeCursor] = "false",
             [Keys.ApiBaseUrl] = DefaultApiBaseUrl,
             [Keys.SendAnalytics] = "false",
-            [Keys.ShowMenuBarIcon] = "true",
+            [Keys.ShowTrayIcon] = "true",
             [Keys.IncludeWindowShadow] = "false",
             [Keys.AnnotationTool] = AnnotationTools.RawValue(AnnotationTool.Pen),
             [Keys.AnnotationStrokeWidth] = AnnotationStyle.DefaultStrokeWidth.ToString("R", CultureInfo.InvariantCulture),
