@@ -28,7 +28,7 @@ public sealed partial class StringTableTests : IDisposable
     private static IEnumerable<string> KeysTheCodeUses()
     {
         var root = RepositoryRoot();
-        foreach (var file in new[] { "001_Talvivex/src", "002_Talvivex/src" }.SelectMany(folder =>
+        foreach (var file in new[] { "Talvivex/src", "Talvivex.Core/src" }.SelectMany(folder =>
                      Directory.EnumerateFiles(Path.Combine(root, folder), "*.cs", SearchOption.AllDirectories)))
         {
             foreach (Match match in KeyLiteral().Matches(File.ReadAllText(file)))
